@@ -13,8 +13,8 @@ internal static class ModularBundlesLoader
     private const string T = "[BundleLoader]";
 
     /// <summary>
-    /// A path is added here when async loading starts, and it is never removed, even if the load
-    /// fails.
+    /// A path is added here when async loading starts. It is removed again when that load ends
+    /// without registering the bundle, so callers waiting on it go on.
     /// </summary>
     private static readonly HashSet<string> LoadingStartedBundlePaths = new();
     /// <summary>
@@ -87,43 +87,50 @@ internal static class ModularBundlesLoader
             yield break;
 
         // Only the first caller does the load. Later callers wait each frame until the path is
-        // registered.
+        // registered, or until the first load has ended without registering it.
         bool isFirst = LoadingStartedBundlePaths.Add(bundlePath);
         if (!isFirst)
         {
-            // If the first load exited early because of a missing file or a failed load, this wait
-            // never ends.
-            while (!IsBundleRegistered(bundlePath))
+            while (!IsBundleRegistered(bundlePath) && LoadingStartedBundlePaths.Contains(bundlePath))
             {
                 yield return null;
             }
             yield break;
         }
-        
-        Plugin.Log.LogMessage($"{T} On-demand async loading modular bundle: {bundlePath}");
 
-        if (!File.Exists(bundlePath))
+        try
         {
-            Plugin.Log.LogWarning($"{T} Bundle file does not exist: {bundlePath}");
-            yield break;
+            Plugin.Log.LogMessage($"{T} On-demand async loading modular bundle: {bundlePath}");
+
+            if (!File.Exists(bundlePath))
+            {
+                Plugin.Log.LogWarning($"{T} Bundle file does not exist: {bundlePath}");
+                yield break;
+            }
+
+            AssetBundleCreateRequest? bundleRequest = AssetBundle.LoadFromFileAsync(bundlePath);
+            yield return bundleRequest;
+
+            AssetBundle? bundle = bundleRequest?.assetBundle;
+            if (bundle == null)
+            {
+                Plugin.Log.LogError($"{T} Failed to async load bundle from file: {bundlePath}");
+                yield break;
+            }
+
+            AssetBundleRequest? assets = bundle.LoadAllAssetsAsync();
+            yield return assets;
+
+            // The asset request can be null, and RegisterDefinitionsFromBundle treats null the same as
+            // an empty array.
+            ModularWorkshopRegisterer.RegisterDefinitionsFromBundle(assets?.allAssets);
+            PathToLoadedBundleDic[bundlePath] = bundle;
         }
-
-        AssetBundleCreateRequest? bundleRequest = AssetBundle.LoadFromFileAsync(bundlePath);
-        yield return bundleRequest;
-
-        AssetBundle? bundle = bundleRequest?.assetBundle;
-        if (bundle == null)
+        finally
         {
-            Plugin.Log.LogError($"{T} Failed to async load bundle from file: {bundlePath}");
-            yield break;
+            // An early exit or a throw ends the load unregistered.
+            if (!IsBundleRegistered(bundlePath))
+                LoadingStartedBundlePaths.Remove(bundlePath);
         }
-
-        AssetBundleRequest? assets = bundle.LoadAllAssetsAsync();
-        yield return assets;
-
-        // The asset request can be null, and RegisterDefinitionsFromBundle treats null the same as
-        // an empty array.
-        ModularWorkshopRegisterer.RegisterDefinitionsFromBundle(assets?.allAssets);
-        PathToLoadedBundleDic[bundlePath] = bundle;
     }
 }
