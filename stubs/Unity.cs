@@ -50,13 +50,13 @@ namespace UnityEngine
         internal void CloneComponents()
         {
             components = components.Select(c => Instantiate(c)).ToList();
-            OnDeserialized(default);
+            AdoptComponents(default);
             components.ForEach(c => c.Send("Awake"));
             components.ForEach(c => c.Send("Start"));
         }
 
         [System.Runtime.Serialization.OnDeserialized]
-        private void OnDeserialized(System.Runtime.Serialization.StreamingContext _) => components.ForEach(c => c.gameObject = this);
+        private void AdoptComponents(System.Runtime.Serialization.StreamingContext _) => components.ForEach(c => c.gameObject = this);
     }
 
     public class Component : Object
@@ -136,20 +136,17 @@ namespace UnityEngine
     public static class EngineLoop
     {
         public static int Frame { get; private set; }
-        private static readonly List<(Stack<IEnumerator> Stack, object?[] Wait)> Routines = new();
+        private static readonly List<Routine> Routines = new();
 
-        public static void StartCoroutine(IEnumerator routine)
-        {
-            Routines.Add((new Stack<IEnumerator>(new[] { routine }), new object?[1]));
-        }
+        public static void StartCoroutine(IEnumerator routine) => Routines.Add(new Routine(routine));
 
         /// <summary>Runs one frame; true while a coroutine is still running.</summary>
-        public static bool Step()
+        private static bool Step()
         {
             Frame++;
-            foreach (var routine in Routines.ToArray())
+            foreach (Routine routine in Routines.ToArray())
             {
-                if (!Resume(routine.Stack, routine.Wait))
+                if (!routine.Resume())
                     Routines.Remove(routine);
             }
             return Routines.Count > 0;
@@ -166,31 +163,40 @@ namespace UnityEngine
             return false;
         }
 
-        private static bool Resume(Stack<IEnumerator> stack, object?[] wait)
+        private sealed class Routine
         {
-            if (wait[0] is AsyncOperation { isDone: false } or CustomYieldInstruction { keepWaiting: true })
-                return true;
-            try
+            private readonly Stack<IEnumerator> _stack = new();
+            private object? _wait;
+
+            public Routine(IEnumerator routine) => _stack.Push(routine);
+
+            /// <summary>Goes on until the routine waits (true) or has ended (false).</summary>
+            public bool Resume()
             {
-                while (stack.Count > 0)
+                if (_wait is AsyncOperation { isDone: false } or CustomYieldInstruction { keepWaiting: true })
+                    return true;
+                try
                 {
-                    if (!stack.Peek().MoveNext())
+                    while (_stack.Count > 0)
                     {
-                        stack.Pop();
-                        continue;
+                        if (!_stack.Peek().MoveNext())
+                        {
+                            _stack.Pop();
+                            continue;
+                        }
+                        _wait = _stack.Peek().Current;
+                        if (_wait is IEnumerator nested)
+                            _stack.Push(nested);
+                        else
+                            return true;
                     }
-                    wait[0] = stack.Peek().Current;
-                    if (wait[0] is IEnumerator nested)
-                        stack.Push(nested);
-                    else
-                        return true;
                 }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"[Error  :     Unity] Coroutine stopped: {e}");
+                }
+                return false;
             }
-            catch (Exception e)
-            {
-                Console.WriteLine($"[Error  :     Unity] Coroutine stopped: {e}");
-            }
-            return false;
         }
     }
 }
