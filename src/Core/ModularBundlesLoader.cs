@@ -10,7 +10,7 @@ namespace Cyneno.ModulWorkshopOptimizer.Core;
 
 internal static class ModularBundlesLoader
 {
-    private const string T = "[BundleLoader]";
+    private const string LogPrefix = "[BundleLoader]";
 
     /// <summary>
     /// A path is added here when async loading starts. It is removed again when that load ends
@@ -60,18 +60,18 @@ internal static class ModularBundlesLoader
         if (LoadingStartedBundlePaths.Contains(bundlePath))
             return;
         
-        Plugin.Log.LogMessage($"{T} On-demand SYNC loading modular bundle: {bundlePath}");
+        Plugin.Log.LogMessage($"{LogPrefix} On-demand SYNC loading modular bundle: {bundlePath}");
 
         if (!File.Exists(bundlePath))
         {
-            Plugin.Log.LogWarning($"{T} Bundle file does not exist: {bundlePath}");
+            Plugin.Log.LogWarning($"{LogPrefix} Bundle file does not exist: {bundlePath}");
             return;
         }
 
         AssetBundle bundle = AssetBundle.LoadFromFile(bundlePath);
         if (bundle == null)
         {
-            Plugin.Log.LogError($"{T} Failed to load bundle from file: {bundlePath}");
+            Plugin.Log.LogError($"{LogPrefix} Failed to load bundle from file: {bundlePath}");
             return;
         }
 
@@ -100,11 +100,11 @@ internal static class ModularBundlesLoader
 
         try
         {
-            Plugin.Log.LogMessage($"{T} On-demand async loading modular bundle: {bundlePath}");
+            Plugin.Log.LogMessage($"{LogPrefix} On-demand async loading modular bundle: {bundlePath}");
 
             if (!File.Exists(bundlePath))
             {
-                Plugin.Log.LogWarning($"{T} Bundle file does not exist: {bundlePath}");
+                Plugin.Log.LogWarning($"{LogPrefix} Bundle file does not exist: {bundlePath}");
                 yield break;
             }
 
@@ -114,7 +114,7 @@ internal static class ModularBundlesLoader
             AssetBundle? bundle = bundleRequest?.assetBundle;
             if (bundle == null)
             {
-                Plugin.Log.LogError($"{T} Failed to async load bundle from file: {bundlePath}");
+                Plugin.Log.LogError($"{LogPrefix} Failed to async load bundle from file: {bundlePath}");
                 yield break;
             }
 

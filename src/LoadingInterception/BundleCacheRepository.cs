@@ -35,7 +35,7 @@ internal class CacheDto
 
 internal static class BundleCacheRepository
 {
-    private const string T = "[Cache]";
+    private const string LogPrefix = "[Cache]";
     private static readonly string CacheFilePath = Path.Combine(Paths.CachePath, "Cyneno.ModulWorkshopOptimizer.cache");
     private static CacheDto _cache = new();
 
@@ -53,13 +53,13 @@ internal static class BundleCacheRepository
                 if (cacheDto != null)
                 {
                     _cache = cacheDto;
-                    Plugin.Log.LogInfo($"{T} Loaded cache with {_cache.Bundles.Count} bundle entries");
+                    Plugin.Log.LogInfo($"{LogPrefix} Loaded cache with {_cache.Bundles.Count} bundle entries");
                 }
             }
         }
         catch (Exception e)
         {
-            Plugin.Log.LogWarning($"{T} Failed to load cache: {e.Message}");
+            Plugin.Log.LogWarning($"{LogPrefix} Failed to load cache: {e.Message}");
         }
     }
 
@@ -89,7 +89,7 @@ internal static class BundleCacheRepository
         }
         catch (Exception e)
         {
-            Plugin.Log.LogWarning($"{T} Failed to cache bundle '{fullPath}': {e.Message}");
+            Plugin.Log.LogWarning($"{LogPrefix} Failed to cache bundle '{fullPath}': {e.Message}");
         }
     }
 
@@ -129,7 +129,7 @@ internal static class BundleCacheRepository
         }
         catch (Exception e)
         {
-            Plugin.Log.LogWarning($"{T} Failed to save cache file to disk: {e.Message}");
+            Plugin.Log.LogWarning($"{LogPrefix} Failed to save cache file to disk: {e.Message}");
         }
     }
 }
